@@ -407,9 +407,9 @@ namespace ContactSorter
                 // Keeps the original request so the postfix still knows a sort was wanted after
                 // the flag is cleared.
                 __state = ___sortList;
-                // A non-empty search leaves the flag alone, so the dialog's own handling runs
-                // unchanged while the user is searching.
-                if (ENABLED.Value && ____searchBar.Target.TargetString.IsNullOrWhiteSpace())
+                // A non-empty search, or a world other than userspace, leaves the flag alone, so
+                // the dialog's own handling runs unchanged there.
+                if (ENABLED.Value && __instance.World.IsUserspace() && ____searchBar.Target.TargetString.IsNullOrWhiteSpace())
                 {
                     ___sortList = false;
                 }
@@ -560,9 +560,10 @@ namespace ContactSorter
             /// </summary>
             private static void Start(ContactManager manager, Action<ContactData> update)
             {
-                // The batching needs the dialog to schedule updates, so a callback not bound to a
-                // ContactsDialog falls back to the original one-shot enumeration.
-                if (!(update.Target is ContactsDialog dialog))
+                // With batching turned off, or for a callback not bound to a ContactsDialog (the
+                // batching needs the dialog to schedule updates), this falls back to the original
+                // one-shot enumeration.
+                if (!CREATE_CONTACT_ITEMS_IN_BATCHES.Value || !(update.Target is ContactsDialog dialog))
                 {
                     manager.ForeachContactData(update);
                     return;
@@ -724,6 +725,16 @@ namespace ContactSorter
         {
             return PINNED_CONTACTS.Value.Contains(contact.ContactUserId)
                 || PINNED_CONTACTS.Value.Contains(contact.ContactUsername);
+        }
+
+        /// <summary>
+        /// True when GetPriority scores the contact as offline: a missing status counts as Offline,
+        /// and Invisible sorts with Offline.
+        /// </summary>
+        private static bool IsHiddenOffline(ContactItem c)
+        {
+            var os = c.Data.CurrentStatus?.OnlineStatus ?? OnlineStatus.Offline;
+            return os == OnlineStatus.Offline || os == OnlineStatus.Invisible;
         }
 
         /// <summary>

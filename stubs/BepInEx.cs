@@ -1,0 +1,154 @@
+/*
+ * Stand-in for the mod loader (BepInEx): the plugin base class, its settings and its log, with only
+ * the members the plugin calls. Not the loader itself.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using BepInExResoniteShim;
+using HarmonyLib;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        public BepInDependency(string dependencyGuid)
+        {
+        }
+    }
+}
+
+namespace BepInEx.NET.Common
+{
+    /// <summary>
+    /// Its constructor does the loader's part: the log, the config file named after the plugin's
+    /// GUID under BepInEx/config/ in the current folder, and a Harmony instance with that GUID.
+    /// </summary>
+    public abstract class BasePlugin
+    {
+        public ManualLogSource Log { get; }
+        public ConfigFile Config { get; }
+        public Harmony HarmonyInstance { get; }
+
+        protected BasePlugin()
+        {
+            var info = GetType().GetCustomAttribute<ResonitePlugin>();
+            Log = new ManualLogSource(info.Name);
+            Config = new ConfigFile(Path.Combine("BepInEx", "config", info.GUID + ".cfg"));
+            HarmonyInstance = new Harmony(info.GUID);
+        }
+
+        public abstract void Load();
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName)
+        {
+        }
+    }
+}
+
+namespace BepInEx.Configuration
+{
+    public class ConfigFile
+    {
+        private readonly Dictionary<(string, string), ConfigEntryBase> entries =
+            new Dictionary<(string, string), ConfigEntryBase>();
+
+        public string ConfigFilePath { get; }
+
+        public ConfigFile(string path)
+        {
+            ConfigFilePath = path;
+        }
+
+        /// <summary>
+        /// Returns the entry already bound under the same section and key, else a new one holding
+        /// the default; a type with no TOML converter can't be bound.
+        /// </summary>
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
+        {
+            if (entries.TryGetValue((section, key), out var bound)) return (ConfigEntry<T>)bound;
+            if (TomlTypeConverter.GetConverter(typeof(T)) == null)
+                throw new ArgumentException($"No TOML converter for {typeof(T)}");
+
+            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            entries.Add((section, key), entry);
+            return entry;
+        }
+    }
+
+    public abstract class ConfigEntryBase
+    {
+        public string Section { get; }
+        public string Key { get; }
+        public ConfigDescription Description { get; }
+
+        protected ConfigEntryBase(string section, string key, ConfigDescription description)
+        {
+            Section = section;
+            Key = key;
+            Description = description;
+        }
+    }
+
+    public class ConfigEntry<T> : ConfigEntryBase
+    {
+        public T Value { get; set; }
+
+        internal ConfigEntry(string section, string key, T value, ConfigDescription description)
+            : base(section, key, description)
+        {
+            Value = value;
+        }
+    }
+
+    public abstract class AcceptableValueBase
+    {
+    }
+
+    public class ConfigDescription
+    {
+        public string Description { get; }
+        public object[] Tags { get; }
+
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues, params object[] tags)
+        {
+            Description = description;
+            Tags = tags;
+        }
+    }
+
+    public class TypeConverter
+    {
+        public Func<string, Type, object> ConvertToObject { get; set; }
+        public Func<object, Type, string> ConvertToString { get; set; }
+    }
+
+    /// <summary>
+    /// Turns setting values into the file's text and back: bool, int and enums by name are known,
+    /// any other type needs AddConverter.
+    /// </summary>
+    public static class TomlTypeConverter
+    {
+        private static readonly Dictionary<Type, TypeConverter> Converters = new Dictionary<Type, TypeConverter>
+        {
+            [typeof(bool)] = new TypeConverter { ConvertToObject = (s, _) => bool.Parse(s), ConvertToString = (o, _) => o.ToString().ToLowerInvariant() },
+            [typeof(int)] = new TypeConverter { ConvertToObject = (s, _) => int.Parse(s), ConvertToString = (o, _) => o.ToString() },
+            [typeof(Enum)] = new TypeConverter { ConvertToObject = (s, t) => Enum.Parse(t, s), ConvertToString = (o, _) => o.ToString() },
+        };
+
+        public static void AddConverter(Type type, TypeConverter converter) => Converters[type] = converter;
+
+        public static TypeConverter GetConverter(Type type)
+            => Converters.GetValueOrDefault(type.IsEnum ? typeof(Enum) : type);
+    }
+}
