@@ -230,7 +230,7 @@ namespace ContactSorter
             SOCIABLE_PRIORITY = Config.Bind(
                 "Orders", "SOCIABLE_PRIORITY", 60,
                  new ConfigDescription(
-                    "Sociable priority (Default is 10).",
+                    "Sociable priority (Default is 60).",
                     null,
                     new ConfigLocale(
                         "Settings.dev.galdatix.contactsorter.Orders.SociablePriority",

@@ -5,7 +5,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInExResoniteShim;
@@ -58,31 +60,68 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
+    /// <summary>
+    /// Settings kept in a file of sections, "## description" comments and "Key = value" lines.
+    /// </summary>
     public class ConfigFile
     {
         private readonly Dictionary<(string, string), ConfigEntryBase> entries =
             new Dictionary<(string, string), ConfigEntryBase>();
+        private readonly Dictionary<(string, string), string> saved = new Dictionary<(string, string), string>();
 
         public string ConfigFilePath { get; }
 
+        /// <summary>
+        /// Reads the values the file holds; each is used when its entry is bound.
+        /// </summary>
         public ConfigFile(string path)
         {
             ConfigFilePath = path;
+            if (!File.Exists(path)) return;
+
+            var section = "";
+            foreach (var line in File.ReadLines(path).Select(l => l.Trim()).Where(l => !l.StartsWith('#')))
+            {
+                var at = line.IndexOf('=');
+                if (line.StartsWith('[') && line.EndsWith(']')) section = line.Substring(1, line.Length - 2);
+                else if (at > 0) saved[(section, line.Substring(0, at).Trim())] = line.Substring(at + 1).Trim();
+            }
         }
 
         /// <summary>
         /// Returns the entry already bound under the same section and key, else a new one holding
-        /// the default; a type with no TOML converter can't be bound.
+        /// the file's value or the default; a type with no TOML converter can't be bound.
         /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             if (entries.TryGetValue((section, key), out var bound)) return (ConfigEntry<T>)bound;
-            if (TomlTypeConverter.GetConverter(typeof(T)) == null)
-                throw new ArgumentException($"No TOML converter for {typeof(T)}");
+            var converter = TomlTypeConverter.GetConverter(typeof(T))
+                ?? throw new ArgumentException($"No TOML converter for {typeof(T)}");
 
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            var value = saved.TryGetValue((section, key), out var text)
+                ? (T)converter.ConvertToObject(text, typeof(T))
+                : defaultValue;
+            var entry = new ConfigEntry<T>(this, section, key, value, description);
             entries.Add((section, key), entry);
+            Save();
             return entry;
+        }
+
+        /// <summary>
+        /// Writes every bound entry under its section header.
+        /// </summary>
+        internal void Save()
+        {
+            var text = new StringBuilder();
+            foreach (var section in entries.Values.GroupBy(e => e.Section))
+            {
+                text.Append($"[{section.Key}]\n");
+                foreach (var entry in section)
+                    text.Append($"\n## {entry.Description?.Description.Replace("\n", "\n## ")}\n{entry.Key} = {entry.ToText()}\n");
+                text.Append('\n');
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+            File.WriteAllText(ConfigFilePath, text.ToString());
         }
     }
 
@@ -98,17 +137,36 @@ namespace BepInEx.Configuration
             Key = key;
             Description = description;
         }
+
+        internal abstract string ToText();
     }
 
     public class ConfigEntry<T> : ConfigEntryBase
     {
-        public T Value { get; set; }
+        private readonly ConfigFile file;
+        private T value;
 
-        internal ConfigEntry(string section, string key, T value, ConfigDescription description)
+        /// <summary>
+        /// Setting the value saves the file.
+        /// </summary>
+        public T Value
+        {
+            get => value;
+            set
+            {
+                this.value = value;
+                file.Save();
+            }
+        }
+
+        internal ConfigEntry(ConfigFile file, string section, string key, T value, ConfigDescription description)
             : base(section, key, description)
         {
-            Value = value;
+            this.file = file;
+            this.value = value;
         }
+
+        internal override string ToText() => TomlTypeConverter.GetConverter(typeof(T)).ConvertToString(value, typeof(T));
     }
 
     public abstract class AcceptableValueBase

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using ContactSorter;
@@ -14,8 +15,8 @@ using static SkyFrost.Base.OnlineStatus;
 namespace ContactSorter.Tests
 {
     /// <summary>
-    /// The plugin is loaded once, as the mod loader does; each test opens its own dialog in a new
-    /// world and puts back the settings it changed.
+    /// The plugin is loaded once, as the mod loader does, over a settings file prepared before; each
+    /// test opens its own dialog in a new world and puts back the settings it changed.
     /// </summary>
     public class PluginTests : IDisposable
     {
@@ -26,6 +27,10 @@ namespace ContactSorter.Tests
 
         private static Plugin Load()
         {
+            Directory.CreateDirectory(Path.Combine("BepInEx", "config"));
+            File.WriteAllText(Path.Combine("BepInEx", "config", PluginMetadata.GUID + ".cfg"),
+                "[Toggles]\nShow offline users = false\nJoinable Grouping = SeparateGroup\n" +
+                "[Orders]\nBUSY_PRIORITY = 45\n[Misc]\n# pinned by id and by name\nPinned Contacts = U-x, bob\n");
             var plugin = new Plugin();
             plugin.Load();
             return plugin;
@@ -236,27 +241,44 @@ namespace ContactSorter.Tests
         }
 
         [Fact]
+        public void SettingsAreReadFromTheFileAndPinningWritesItBack()
+        {
+            var dialog = Open(true, C("ann"), C("bob", Away), C("ned", Offline), C("zed", host: "S-zed"), C("sue", Sociable), C("x", Busy, id: "U-x"));
+            Update(10);
+            Assert.Equal(new[] { "bob", "x", "zed", "sue", "ann", "ned" }, Order(dialog));
+            Assert.DoesNotContain("ned", Shown(dialog));
+            Assert.Equal(45, Plugin.Config.Bind("Orders", "BUSY_PRIORITY", 0, null).Value);
+
+            dialog.SelectContact("U-ann");
+            dialog.Slot.GetComponentsInChildren<Button>().Single().Press();
+            var file = File.ReadAllLines(Plugin.Config.ConfigFilePath);
+            dialog.Slot.GetComponentsInChildren<Button>().Single().Press();
+            foreach (var line in new[] { "[Toggles]", "## Show offline contacts in list.", "Show offline users = false", "Joinable Grouping = SeparateGroup", "BUSY_PRIORITY = 45", "Pinned Contacts = U-x, bob, U-ann" })
+                Assert.Contains(line, file);
+        }
+
+        [Fact]
         public void PinButtonTogglesThePinnedUserId()
         {
             var pinned = Plugin.Config.Bind("Misc", "Pinned Contacts", new Plugin.StringList(), null);
-            var dialog = Open(true, C("bob"), C("me", self: true), C("Resonite", id: "U-Resonite"));
+            var dialog = Open(true, C("dan"), C("me", self: true), C("Resonite", id: "U-Resonite"));
             dialog.SelectContact("U-me");
             Assert.Empty(Labels(dialog));
             dialog.SelectContact("U-Resonite");
             Assert.Empty(Labels(dialog));
 
-            dialog.SelectContact("U-bob");
+            dialog.SelectContact("U-dan");
             var button = dialog.Slot.GetComponentsInChildren<Button>().Single();
             Assert.Equal("Settings.dev.valvitix.contactsorter.Pin", button.LabelTextField.Value);
             button.Press();
-            Assert.Contains("U-bob", pinned.Value);
+            Assert.Contains("U-dan", pinned.Value);
             Assert.Equal("Settings.dev.valvitix.contactsorter.Unpin", button.LabelTextField.Value);
             button.Press();
-            Assert.DoesNotContain("U-bob", pinned.Value);
+            Assert.DoesNotContain("U-dan", pinned.Value);
             Assert.Equal("Settings.dev.valvitix.contactsorter.Pin", button.LabelTextField.Value);
 
             Set("Toggles", "Add Pin Button", false);
-            dialog.SelectContact("U-bob");
+            dialog.SelectContact("U-dan");
             Assert.Empty(Labels(dialog));
         }
     }
