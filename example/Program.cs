@@ -90,7 +90,7 @@ while ((input = Console.ReadLine()?.Trim()) != null && input != "quit")
 
 List<Button> Buttons() => dialog.Slot.GetComponentsInChildren<Button>();
 
-void PrintActions() => Console.WriteLine("actions: " + string.Join(", ", Buttons().Select(b => b.LabelTextField.Value)));
+void PrintActions() => Console.WriteLine("actions: " + (Buttons().Count == 0 ? "none" : string.Join(", ", Buttons().Select(b => b.LabelTextField.Value))));
 
 static UserStatus Status(string status)
     => status == "-" ? null : new UserStatus { OnlineStatus = Enum.Parse<OnlineStatus>(status) };

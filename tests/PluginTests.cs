@@ -269,13 +269,13 @@ namespace ContactSorter.Tests
 
             dialog.SelectContact("U-dan");
             var button = dialog.Slot.GetComponentsInChildren<Button>().Single();
-            Assert.Equal("Settings.dev.valvitix.contactsorter.Pin", button.LabelTextField.Value);
+            Assert.Equal("Pin", button.LabelTextField.Value);
             button.Press();
             Assert.Contains("U-dan", pinned.Value);
-            Assert.Equal("Settings.dev.valvitix.contactsorter.Unpin", button.LabelTextField.Value);
+            Assert.Equal("Unpin", button.LabelTextField.Value);
             button.Press();
             Assert.DoesNotContain("U-dan", pinned.Value);
-            Assert.Equal("Settings.dev.valvitix.contactsorter.Pin", button.LabelTextField.Value);
+            Assert.Equal("Pin", button.LabelTextField.Value);
 
             Set("Toggles", "Add Pin Button", false);
             dialog.SelectContact("U-dan");
