@@ -57,17 +57,17 @@ namespace FrooxEngine
     {
         private readonly List<Component> components = new List<Component>();
         private readonly List<Slot> children = new List<Slot>();
+        private readonly Slot parent;
 
         public World World { get; }
-        public Slot Parent { get; }
         public bool ActiveSelf { get; set; } = true;
-        public bool IsActive => ActiveSelf && (Parent == null || Parent.IsActive);
+        public bool IsActive => ActiveSelf && (parent == null || parent.IsActive);
         public int OrderOffset { get; set; }
 
         internal Slot(World world, Slot parent)
         {
             World = world;
-            Parent = parent;
+            this.parent = parent;
         }
 
         public Slot AddSlot()
