@@ -39,7 +39,7 @@ namespace BepInEx.NET.Common
         protected BasePlugin()
         {
             var info = GetType().GetCustomAttribute<ResonitePlugin>();
-            Log = new ManualLogSource(info.Name);
+            Log = new ManualLogSource(info.GUID);
             Config = new ConfigFile(Path.Combine("BepInEx", "config", info.GUID + ".cfg"));
             HarmonyInstance = new Harmony(info.GUID);
         }
@@ -176,12 +176,10 @@ namespace BepInEx.Configuration
     public class ConfigDescription
     {
         public string Description { get; }
-        public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues, params object[] tags)
         {
             Description = description;
-            Tags = tags;
         }
     }
 

@@ -9,12 +9,10 @@ namespace BepInExResoniteShim
     public class ResonitePlugin : Attribute
     {
         public string GUID { get; }
-        public string Name { get; }
 
         public ResonitePlugin(string guid, string name, string version, string author, string url)
         {
             GUID = guid;
-            Name = name;
         }
     }
 }

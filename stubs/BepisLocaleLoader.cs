@@ -13,13 +13,8 @@ namespace BepisLocaleLoader
 {
     public class ConfigLocale
     {
-        public string Name { get; }
-        public string Description { get; }
-
         public ConfigLocale(string name, string description)
         {
-            Name = name;
-            Description = description;
         }
     }
 

@@ -133,7 +133,7 @@ namespace FrooxEngine
     {
         private readonly Component owner;
 
-        public T Target { get; set; }
+        public T Target { get; }
 
         /// <summary>
         /// The slot of the component that owns this field.
