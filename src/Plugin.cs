@@ -5,7 +5,8 @@
  * the result into slot order offsets. A transpiler sends the dialog's initial contact enumeration
  * through Start, which creates items a few per update. The search patches take over filtering the
  * same way, using a per-dialog pass counter so that a newer search cancels an older pending one.
- * The pin button edits the same PINNED_CONTACTS list that IsPinned and GetPriority read.
+ * The pin button edits a copy of the PINNED_CONTACTS list that IsPinned and GetPriority read, and
+ * writes it back.
  */
 using BepInEx;
 using BepInEx.Configuration;
@@ -499,7 +500,7 @@ namespace ContactSorter
                 // the button was built.
                 b.LocalPressed += (btn, c) =>
                 {
-                    var p = PINNED_CONTACTS.Value;
+                    var p = new StringList(PINNED_CONTACTS.Value);
                     var pinned = IsPinned(__instance.SelectedContact);
 
                     if (!pinned)
@@ -524,8 +525,8 @@ namespace ContactSorter
                         : "Settings.dev.valvitix.contactsorter.Pin"
                     );
 
-                    // Writes the edited list back to the entry so the setting holds the new pin
-                    // set.
+                    // Writes the edited copy back to the entry, so the setting sees a changed value,
+                    // holds the new pin set and saves it.
                     PINNED_CONTACTS.Value = p;
                 };
             }

@@ -147,13 +147,14 @@ namespace BepInEx.Configuration
         private T value;
 
         /// <summary>
-        /// Setting the value saves the file.
+        /// Setting a changed value saves the file; an equal value changes nothing.
         /// </summary>
         public T Value
         {
             get => value;
             set
             {
+                if (Equals(this.value, value)) return;
                 this.value = value;
                 file.Save();
             }
