@@ -2,13 +2,6 @@
  * Keeps the plugin's identity as public constants on a static class, so any code reads them
  * without an instance, fixed at compile time.
  */
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using HarmonyLib;
-using Elements.Core;
-using FrooxEngine;
-using ContactSorter;
-
 
 namespace ContactSorter;
 
